@@ -29,6 +29,7 @@ namespace RadioProgrammer
 
         private void ListViewCom_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            Spara_knapp_Click(sender, e);
         }
 
         private void Spara_knapp_Click(object sender, RoutedEventArgs e)
