@@ -1007,8 +1007,8 @@ namespace RadioProgrammer
                 inp = _serial.ReadLine();
                 inp = _serial.ReadLine();
                 inp = ReadWifiLine("");
-                // This overwrites the DHCP value taken from "show net" with the raw whole line,
-                // not the part after "=".
+                // This overwrites the DHCP value taken from "show net" with the part after "=".
+                inp = MyExtensions.FetchStringAfter(inp, "=");
                 data.DHCP = inp;
                 inp = _serial.ReadLine();
                 inp = ReadWifiLine("");
