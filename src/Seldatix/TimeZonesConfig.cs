@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Collections.ObjectModel;
 
@@ -99,12 +100,12 @@ namespace Seldatix
 
 
                 // Take the start and end dates for the adjustment rule.
-                sdate = r.DateStart.ToShortDateString();
-                // ToShortDateString follows the current culture, so removing "-" only gives an
-                // eight-digit date when the culture's short date pattern is "yyyy-MM-dd".
+                sdate = r.DateStart.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                // The fixed "yyyy-MM-dd" form does not follow the current culture, so removing "-"
+                // always gives an eight-digit date.
                 sdate = sdate.Replace("-", "");
 
-                edate = r.DateEnd.ToShortDateString();
+                edate = r.DateEnd.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 edate = edate.Replace("-", "");
 
                 // Get the DST time change value and convert that time to minutes.
@@ -119,10 +120,18 @@ namespace Seldatix
                 // Get the transition rule for the start of DST.
                 TimeZoneInfo.TransitionTime dstStart = r.DaylightTransitionStart;
 
-                // If the transition time is fixed, display it. Otherwise, take the day of the week
-                // and the month in which the transition occurs.
+                // If the transition time is fixed, display it and take the week and the day of the
+                // week that its date falls on in the rule's first year. Otherwise, take the day of
+                // the week and the month in which the transition occurs.
                 if (dstStart.IsFixedDateRule)
+                {
                     Console.WriteLine("M {0} D {1} kl {2:t}", dstStart.Month, dstStart.Day, dstStart.TimeOfDay);
+                    DayOfWeek fixedDay = new DateTime(r.DateStart.Year, dstStart.Month, dstStart.Day).DayOfWeek;
+                    smonth = dstStart.Month.ToString("D2");
+                    sweek = ((dstStart.Day - 1) / 7 + 1).ToString();
+                    sday = (fixedDay == DayOfWeek.Sunday ? 7 : (int)fixedDay).ToString();
+                    stime = dstStart.TimeOfDay.ToString("HH:mm", CultureInfo.InvariantCulture);
+                }
                 else
                 {
                     smonth = dstStart.Month.ToString("D2");
@@ -133,15 +142,22 @@ namespace Seldatix
                     if (dayOfWeek == 0)
                         dayOfWeek = 7;
                     sday = dayOfWeek.ToString();
-                    // ToShortTimeString depends on the culture. MonthHandling reads fixed
-                    // positions 0–1 and 3–4 from this value, so it needs a two-digit "HH:mm" form.
-                    stime = dstStart.TimeOfDay.ToShortTimeString();
+                    // MonthHandling reads fixed positions 0–1 and 3–4 from this value, so it is
+                    // written in the two-digit "HH:mm" form whatever the current culture.
+                    stime = dstStart.TimeOfDay.ToString("HH:mm", CultureInfo.InvariantCulture);
                 }
 
                 // Get the transition rule for the end of DST.
                 TimeZoneInfo.TransitionTime dstEnd = r.DaylightTransitionEnd;
                 if (dstEnd.IsFixedDateRule)
+                {
                     Console.WriteLine("M {0} D {1} kl {2:t}", dstEnd.Month, dstEnd.Day, dstEnd.TimeOfDay);
+                    DayOfWeek fixedDay = new DateTime(r.DateStart.Year, dstEnd.Month, dstEnd.Day).DayOfWeek;
+                    emonth = dstEnd.Month.ToString("D2");
+                    eweek = ((dstEnd.Day - 1) / 7 + 1).ToString();
+                    eday = (fixedDay == DayOfWeek.Sunday ? 7 : (int)fixedDay).ToString();
+                    etime = dstEnd.TimeOfDay.ToString("HH:mm", CultureInfo.InvariantCulture);
+                }
                 else
                 {
                     emonth = dstEnd.Month.ToString("D2");
@@ -150,7 +166,7 @@ namespace Seldatix
                     if (dayOfWeek == 0)
                         dayOfWeek = 7;
                     eday = dayOfWeek.ToString();
-                    etime = dstEnd.TimeOfDay.ToShortTimeString();
+                    etime = dstEnd.TimeOfDay.ToString("HH:mm", CultureInfo.InvariantCulture);
                 }
                 // Only one rule is used. Later rules are ignored.
                 break;
@@ -202,7 +218,7 @@ namespace Seldatix
             return "";
         }
         /// <summary>
-        /// This runs only when a floating start rule was found, meaning smonth is not "00". It
+        /// This runs only when a start rule was found, meaning smonth is not "00". It
         /// turns stime and etime into UTC clock times and moves sday and eday back one day when the
         /// offset carries the start time over midnight.
         /// </summary>
@@ -280,12 +296,14 @@ namespace Seldatix
                 if (timeover)
                 {
                     day = Convert.ToInt16(sday);
-                    // If sday or eday is "1" (Monday), it becomes "0" here.
+                    // If sday or eday is "1" (Monday), it wraps round to "7" (Sunday).
                     day -= 1;
+                    if (day == 0) day = 7;
                     sday = day.ToString();
 
                     day = Convert.ToInt16(eday);
                     day -= 1;
+                    if (day == 0) day = 7;
                     eday = day.ToString();
                 }
                 stime = realTime.Hour.ToString("D2") + ":" + realTime.Minute.ToString("D2");
