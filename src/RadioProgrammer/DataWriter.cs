@@ -152,6 +152,7 @@ namespace RadioProgrammer
 
             var ports = SerialPort.GetPortNames().ToList();
             bool wifi_ok = false;
+            Connected = false;
 
 
             if (ports == null || ports.Count < 1)
@@ -236,11 +237,18 @@ namespace RadioProgrammer
                 catch (System.IO.IOException ex)
                 {
                     // On an I/O error the port is closed, given three seconds to settle and opened
-                    // once more; a second failure is not caught here and leaves OpenPort.
+                    // once more; a second failure skips this port too and the next one is tried.
                     _serial.Close();
                     System.Windows.Forms.Application.DoEvents();
                     Thread.Sleep(3000);
-                    _serial.Open();
+                    try
+                    {
+                        _serial.Open();
+                    }
+                    catch (System.IO.IOException)
+                    {
+                        continue;
+                    }
                 }
 
                 if (_serial.IsOpen)
@@ -314,7 +322,7 @@ namespace RadioProgrammer
         /// Runs on a background thread so the UI stays live; every UI update goes back through the
         /// owner's Dispatcher.
         /// </summary>
-        public void WriteDataToWifi(List<string> sendList)
+        public Thread WriteDataToWifi(List<string> sendList)
         {
             Thread thread = new Thread(() =>
             {
@@ -322,8 +330,16 @@ namespace RadioProgrammer
                 if (_serial.IsOpen == true)
                 {
                     // The module only accepts setup commands in command mode, so the handshake is
-                    // repeated before writing even if OpenPort did it earlier.
-                    PutInCmdMode();
+                    // repeated before writing even if OpenPort did it earlier; without it nothing
+                    // is written.
+                    if (!PutInCmdMode())
+                    {
+                        _owner.Dispatcher.BeginInvoke((Action)(() =>
+                        {
+                            _owner.ShowMessage("No answer from unit\r");
+                        }));
+                        return;
+                    }
                     foreach (string entryUtput in sendList)
                     {
                         string utputt = entryUtput.Replace('\n', ' ');
@@ -411,7 +427,7 @@ namespace RadioProgrammer
                 }
             });
             thread.Start();
-
+            return thread;
 
         }
 
@@ -890,9 +906,8 @@ namespace RadioProgrammer
                 data.SSID = ssidstring;
 
                 String strchan = ReadWifiLine("");
-                // This takes the value after "=" of the SSID value, not of the channel line, and
-                // the result is overwritten unused.
-                inp = MyExtensions.FetchStringAfter(ssidstring, "=");
+                // Only the value after "=" of the channel line is shown.
+                strchan = MyExtensions.FetchStringAfter(strchan, "=");
                 String straddrgood = ReadWifiLine("");
                 String insubprotover = straddrgood;
                 inp = _serial.ReadLine();
@@ -1068,8 +1083,8 @@ namespace RadioProgrammer
                 data.PORTNUMBER = inp;
                 inp = ReadWifiLine("");
                 inp = MyExtensions.FetchStringAfter(inp, "=");
-                // The next value must parse as a 16-bit number; a non-number throws
-                // FormatException, which none of the handlers below catch.
+                // The next value must parse as a 16-bit number; a non-number is shown as a
+                // communication error below.
                 int ent = Convert.ToInt16(inp);
                 WriteWifiLine("get opt deviceid");
 
@@ -1116,7 +1131,7 @@ namespace RadioProgrammer
                 inp = _serial.ReadLine();
                 inp = _serial.ReadLine();
             }
-            catch (ArgumentOutOfRangeException ex)
+            catch (Exception ex) when (ex is ArgumentOutOfRangeException || ex is FormatException || ex is OverflowException)
             {
                 _owner.Dispatcher.BeginInvoke((Action)(() =>
                 {
@@ -1157,7 +1172,7 @@ namespace RadioProgrammer
                 _serial.WriteLine("?PIC?TZ");
                 _serial.NewLine = "\r";
             }
-            catch (System.InvalidOperationException ex)
+            catch (Exception ex) when (ex is InvalidOperationException || ex is System.IO.IOException || ex is TimeoutException)
             {
                 _owner.Dispatcher.BeginInvoke((Action)(() =>
                 {
@@ -1199,10 +1214,20 @@ namespace RadioProgrammer
                 }
             }
             //------------Interchange bat level message
-            _serial.NewLine = "\r";
-            // Unlike the time zone query, a failure of this first write is not caught.
-            _serial.WriteLine("?PIC?BL");
-            _serial.NewLine = "\r";
+            try
+            {
+                _serial.NewLine = "\r";
+                _serial.WriteLine("?PIC?BL");
+                _serial.NewLine = "\r";
+            }
+            catch (Exception ex) when (ex is InvalidOperationException || ex is System.IO.IOException || ex is TimeoutException)
+            {
+                _owner.Dispatcher.BeginInvoke((Action)(() =>
+                {
+                    _owner.ShowMessage("Can't connect to port. Port does not exist.\r" + _serial.PortName);
+                }));
+                return;
+            }
             try
             {
                 inp = _serial.ReadLine();
@@ -1210,9 +1235,9 @@ namespace RadioProgrammer
                 inp = inp.Replace('\n', ' ');
                 inp = inp.Trim();
                 data.battlevel = inp + " mV";
-                // A reply of four 0xFF bytes, as decoded into text, is shown as "Not set" rather
-                // than as a voltage.
-                if (inp == "ÿÿÿÿ")
+                // A reply of four 0xFF bytes, which the port's UTF-8 decoding turns into four
+                // replacement characters, is shown as "Not set" rather than as a voltage.
+                if (inp == "\uFFFD\uFFFD\uFFFD\uFFFD")
                     data.battlevel = "Not set";
             }
             catch
@@ -1228,7 +1253,7 @@ namespace RadioProgrammer
                     inp = inp.Replace('\n', ' ');
                     inp = inp.Trim();
                     data.battlevel = inp + " mV";
-                    if (inp == "ÿÿÿÿ")
+                    if (inp == "\uFFFD\uFFFD\uFFFD\uFFFD")
                         data.battlevel = "Not set";
                 }
                 catch
@@ -1292,9 +1317,9 @@ namespace RadioProgrammer
             _serial.ReadExisting(); // Töm
 
             Default_Comstring.Add("#PIC#");
-            // WriteDataToWifi runs on its own thread, so the five second pause is what lets it
-            // finish before this method writes on the same port.
-            WriteDataToWifi(Default_Comstring); // write and reset
+            // WriteDataToWifi runs on its own thread, so it is joined to let it finish before this
+            // method writes on the same port; the five second pause follows.
+            WriteDataToWifi(Default_Comstring).Join(); // write and reset
 
             Thread.Sleep(5000);
 

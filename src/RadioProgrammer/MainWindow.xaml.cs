@@ -140,7 +140,7 @@ namespace RadioProgrammer
                 ShowMessage("No clock connected");
                 return;
             }
-            // WifiDefault sleeps while its writer thread logs through Dispatcher.Invoke, so it
+            // WifiDefault waits for its writer thread, which logs through Dispatcher.Invoke, so it
             // must not run on the UI thread.
             new Thread(_dataWriter.WifiDefault).Start();
         }
