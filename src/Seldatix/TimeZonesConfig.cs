@@ -109,8 +109,7 @@ namespace Seldatix
                 edate = edate.Replace("-", "");
 
                 // Get the DST time change value and convert that time to minutes.
-                TimeSpan DSToff = r.DaylightDelta;
-                int dstHours = DSToff.Hours;
+                int dstHours = r.DaylightDelta.Hours;
                 int dstMinutes = r.DaylightDelta.Minutes;
                 // For example, a one-hour delta gives 60 and a 30-minute delta gives 30. Values
                 // are not padded, so 60 is written as "60", while the default is "0000".
@@ -192,7 +191,6 @@ namespace Seldatix
                         // "D3" only pads positive values. For example, a +05:30 offset gives
                         // "330", while -03:00 gives "-180".
                         string zTZoffset = tzTime.ToString("D3");
-                        string tzname = timeZoner.DisplayName;
                         // This call can rewrite stime, etime, sday and eday, so it has to run
                         // before the string is built. The base offset passes through it unchanged.
                         offsetTZ = MonthHandling(timeZoner, offsetTZ);
@@ -202,7 +200,7 @@ namespace Seldatix
                         // After "|" comes the display name. For example, a +01:00 zone gives "060"
                         // as the offset, and a one-hour delta gives "60".
                         _TZString = sdate + ";" + edate + "; ; ;" + smonth + ";" + sweek + ";" + sday + ";" + stime + ";" + dlschange + ";" + emonth + ";" + eweek + ";" + eday + ";" + etime + ";" + zTZoffset + "|";
-                        _TZString += tzname;
+                        _TZString += timeZoner.DisplayName;
                         return _TZString;
                     }
 
@@ -228,7 +226,7 @@ namespace Seldatix
             if (smonth != "00")
             {
                 short shour, smin, ehour, emin, day;
-                short securewk = 1, securewk2 = 28;
+                short secureday = 1, secureday2 = 28;
                 bool timeover = false;
 
                 // To make sure that the day difference does not change when converting to UTC,
@@ -236,20 +234,20 @@ namespace Seldatix
                 // the safe ranges to be from the beginning and end of the month.
                 if ((sweek == "1") || (sweek == "2"))
                 {
-                    securewk = 1;        // The one day into that month(depending on year)
+                    secureday = 1;        // The one day into that month(depending on year)
                 }
                 if ((sweek == "4") || (sweek == "5"))
                 {
-                    securewk = 28;      // The last day of the month (depending on year).
+                    secureday = 28;      // The last day of the month (depending on year).
                 }
 
                 if ((eweek == "1") || (eweek == "2"))
                 {
-                    securewk2 = 1;        // The one day into that month(depending on year)
+                    secureday2 = 1;        // The one day into that month(depending on year)
                 }
                 if ((eweek == "4") || (eweek == "5"))
                 {
-                    securewk2 = 28;      // The last day of the month (depending on year).
+                    secureday2 = 28;      // The last day of the month (depending on year).
                 }
 
                 // Split the time of the DST start into parts that can be used below to build realTime.
@@ -281,14 +279,14 @@ namespace Seldatix
 
                 DateTime dtTime = DateTime.Now;
                 // The DST starting times are converted into UTC but the month has to be subtracted with 1 to get correct conversion.
-                DateTime realTime = new DateTime(dtTime.Year, (Int16)(Convert.ToInt16(smonth) - 1), (Int16)securewk,
-                    (Int32)shour, (Int32)smin, 0);
+                DateTime realTime = new DateTime(dtTime.Year, Convert.ToInt16(smonth) - 1, secureday,
+                    shour, smin, 0);
                 realTime = TimeZoneInfo.ConvertTimeToUtc(realTime, timeZoner);
 
                 ehour = Convert.ToInt16(etime.Substring(0, 2));
                 emin = Convert.ToInt16(etime.Substring(3, 2));
-                DateTime realEndTime = new DateTime(dtTime.Year, (Int16)(Convert.ToInt16(emonth) - 1), (Int16)securewk2,
-                    (Int32)ehour, (Int32)emin, 0);
+                DateTime realEndTime = new DateTime(dtTime.Year, Convert.ToInt16(emonth) - 1, secureday2,
+                    ehour, emin, 0);
                 realEndTime = TimeZoneInfo.ConvertTimeToUtc(realEndTime, timeZoner);
 
 
