@@ -216,8 +216,8 @@ namespace RadioProgrammer
                 _serial.ReadTimeout = 4000;
                 _serial.WriteTimeout = 800;
                 _serial.Handshake = Handshake.None;
-                // Code page 65001 is UTF-8; replies are decoded with it everywhere except in Test.
-                _serial.Encoding = System.Text.Encoding.GetEncoding(65001);
+                // Replies are decoded as UTF-8 everywhere except in Test.
+                _serial.Encoding = System.Text.Encoding.UTF8;
 
                 // Commands to the module end in a carriage return; reads later switch NewLine to
                 // "\n" because replies end in "\r\n".
@@ -445,7 +445,7 @@ namespace RadioProgrammer
                 _serial.Handshake = Handshake.None;
 
                 // Encoding used by WB-SPP30H
-                _serial.Encoding = System.Text.Encoding.GetEncoding(28591);
+                _serial.Encoding = System.Text.Encoding.Latin1;
                 _serial.NewLine = "\r";
 
                 _serial.Open();
