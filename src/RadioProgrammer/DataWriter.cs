@@ -458,7 +458,7 @@ namespace RadioProgrammer
 
 
                 Thread.Sleep(600);
-                var yy = _serial.ReadExisting();
+                var reply = _serial.ReadExisting();
                 _serial.Close();
                 }
 
@@ -799,7 +799,6 @@ namespace RadioProgrammer
             String signalstring = "";
             String ssidstring = "";
             String ipstring = "";
-            String ipvalstring;
             string dnsserverstring = "";
 
             if (_serial == null)
@@ -909,14 +908,12 @@ namespace RadioProgrammer
                 // Only the value after "=" of the channel line is shown.
                 strchan = MyExtensions.FetchStringAfter(strchan, "=");
                 String straddrgood = ReadWifiLine("");
-                String insubprotover = straddrgood;
                 inp = _serial.ReadLine();
                 String strdhcpres = ReadWifiLine("");
-                String insubprot3 = strdhcpres;
 
                 // The link counts as joined only when both the address line and the DHCP result
                 // line contain "OK".
-                if ((insubprotover.Contains("OK")) && (insubprot3.Contains("OK")))
+                if ((straddrgood.Contains("OK")) && (strdhcpres.Contains("OK")))
                 {
                     data.connected = "YES";
                     data.chan = ",on channel " + strchan;
@@ -943,10 +940,10 @@ namespace RadioProgrammer
 
                 inp = ReadWifiLine("");
                 inp = MyExtensions.FetchStringAfter(inp, "=");
-                int cvv = inp.IndexOf(",");
+                int dhcpEnd = inp.IndexOf(",");
                 // A DHCP value such as "ON,2sec" is cut at its comma to "ON"; without a comma the
                 // value is kept whole.
-                if (cvv != -1) inp = inp.Remove(cvv); // 14.9 lade in index of om dhcp = on, en,2sec
+                if (dhcpEnd != -1) inp = inp.Remove(dhcpEnd); // 14.9 lade in index of om dhcp = on, en,2sec
                 data.DHCP = inp;
 
 
@@ -981,9 +978,8 @@ namespace RadioProgrammer
                 WriteWifiLine("get ip a");
                 inp = _serial.ReadLine();
                 ipstring = ReadWifiLine("");
-                ipvalstring = ipstring;
                 data.IPADDR = ipstring;
-                data.ipval = ipvalstring;
+                data.ipval = ipstring;
                 /***** Ungefär så här ser rs232 protokollet ut ************** 
                  get ip a
                  IpAddr=0x00000000
@@ -1047,10 +1043,9 @@ namespace RadioProgrammer
 
 
 
-                String strnet2 = MyExtensions.FetchStringAfter(inp, ":");
-                int v = inp.IndexOf(":");
-                data.remoteport = strnet2;
-                data.remotehost = inp.Substring(0, v);
+                int hostEnd = inp.IndexOf(":");
+                data.remoteport = MyExtensions.FetchStringAfter(inp, ":");
+                data.remotehost = inp.Substring(0, hostEnd);
 
                 /***** Ungefär så här ser rs232 protokollet ut ************** 
                  get ip
@@ -1072,20 +1067,18 @@ namespace RadioProgrammer
                 WriteWifiLine("get time");
                 inp = _serial.ReadLine();
                 inp = _serial.ReadLine();
-                string strnet22 = ReadWifiLine("");
-                inp = strnet22;
+                inp = ReadWifiLine("");
                 inp = MyExtensions.FetchStringAfter(inp, "=");
-                int cv = inp.IndexOf(":");
+                int serverEnd = inp.IndexOf(":");
                 // "server:port" is split the same way; the value without a colon throws here too.
-                strnet22 = inp.Remove(cv);
-                data.NTPSERVER = strnet22;
+                data.NTPSERVER = inp.Remove(serverEnd);
                 inp = MyExtensions.FetchStringAfter(inp, ":");
                 data.PORTNUMBER = inp;
                 inp = ReadWifiLine("");
                 inp = MyExtensions.FetchStringAfter(inp, "=");
                 // The next value must parse as a 16-bit number; a non-number is shown as a
                 // communication error below.
-                int ent = Convert.ToInt16(inp);
+                Convert.ToInt16(inp);
                 WriteWifiLine("get opt deviceid");
 
                 inp = _serial.ReadLine();
@@ -1283,10 +1276,10 @@ namespace RadioProgrammer
         //---------------------------------------------------------
         public void RN131_Unloaded()
         {
-            bool tsted;
+            bool isOpen;
             if (_serial != null)
 
-                tsted = _serial.IsOpen;
+                isOpen = _serial.IsOpen;
 
         }       
         /// <summary>
