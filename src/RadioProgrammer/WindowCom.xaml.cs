@@ -21,7 +21,7 @@ namespace RadioProgrammer
             string[] comPortsArray = SerialPort.GetPortNames();
             foreach (string comport in comPortsArray)
             {
-                ListViewCom.Items.Add(comport.ToString());
+                ListViewCom.Items.Add(comport);
             }
             // "Auto" is always the last item, after the real port names.
             ListViewCom.Items.Add("Auto");
